@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Diagnostics;
+
+/// <summary>
+/// Replies are collected in one static queue shared by every caller. OnReceive adds frames, and
+/// each Receive overload polls the queue every 30 ms until its timeout runs out.
+/// </summary>
+class UDPReceive : IDisposable
+{
+    /// <summary>
+    /// 释放所有资源
+    /// </summary>
+    public void Dispose()
+    {
+        try
+        {
+            // The queue is static, so disposing any instance clears pending frames for every
+            // caller.
+            receiveQueue.Clear();
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// 接收数据了
+    /// </summary>
+    /// <param name="receiveData"></param>
+    public static void OnReceive(byte[] receiveData)
+    {
+        receiveQueue.Enqueue(receiveData);
+    }
+
+    /// <summary>
+    /// 清空之前的接受的队列数据
+    /// </summary>
+    public static void ClearQueueData()
+    {
+        receiveQueue.Clear();
+    }
+
+    /// <summary>
+    /// 如果有数据返回的话，看看是数据是否是地址
+    /// </summary>
+    /// <param name="data"></param>
+    /// <param name="receiveAddress"></param>
+    /// <param name="sendAddress"></param>
+    /// <returns></returns>
+    public static  bool Receive(ref byte[] data,int receiveAddress, int sendAddress)
+    {
+        // This uses the default 2000 ms timeout.
+        return Receive(ref data,2000, receiveAddress, sendAddress);
+    }
+
+    /// <summary>
+    /// 如果有数据返回的话，看看是数据是否是地址 
+    /// </summary>
+    /// <param name="data"></param>
+    /// <param name="timeOut"></param>
+    /// <param name="receiveAddress"></param>
+    /// <param name="sendAddress"></param>
+    /// <returns></returns>
+    public static bool Receive(ref byte[] data,int timeOut, int receiveAddress, int sendAddress)
+    {
+        int step = 30;
+        byte[] bb = null;
+        int receivedCount = 0;
+        while (true)
+        {
+            bb = null;
+            // The loop keeps polling while elapsed steps times 30 ms stays within timeOut. With
+            // 2000 that is 67 passes (0 to 66, and 66 × 30 = 1980), about 2 s. At most one frame
+            // is taken per pass.
+            if (receivedCount * step <= timeOut)
+            {
+                try
+                {
+                    if (receiveQueue.Count > 0)
+                    {
+                        bb = receiveQueue.Dequeue();
+                    }
+                    else
+                    {
+                        bb = null;
+                    }
+                    if (bb != null)
+                    {
+                         // Bytes 12–13 must equal receiveAddress and bytes 10–11 must equal
+                         // sendAddress. A frame that fails this check has already been dequeued
+                         // and is dropped.
+                         if ((GlobalClass.ByteToInt32(bb, 12, 2) == receiveAddress) && (GlobalClass.ByteToInt32(bb, 10, 2) == sendAddress))
+                        {
+                                data = bb;
+                                return true;
+                        }
+                    }
+                }
+                catch
+                {
+                    // Here an exception does not end the wait. Polling goes on until the timeout.
+                    bb = null;
+                }
+                Thread.Sleep(step);
+                receivedCount++;
+            }
+            else
+            {
+                break;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// This overload never returns true and never assigns data. It always waits the full timeout,
+    /// and its only effect is updating RouterIP.
+    /// </summary>
+    public static bool Receive(ref byte[] data,int timeOut)
+    {
+        int step = 30;
+        byte[] bb = null;
+        int receivedCount = 0;
+        while (true)
+        {
+            bb = null;
+            if (receivedCount * step <= timeOut)
+            {
+                try
+                {
+                    if (receiveQueue.Count > 0)
+                    {
+                        bb = receiveQueue.Dequeue();
+                    }
+                    else
+                    {
+                        bb = null;
+                    }
+                    if (bb != null)
+                    {
+                        if (GlobalClass.ByteToHex(bb, 2, 2) == "0202")
+                        {
+                            string strIP = GlobalClass.ByteToHex(bb, 8, 4);
+                            strIP = Convert.ToInt32(strIP.Substring(0, 2), 16) + "." + Convert.ToInt32(strIP.Substring(2, 2), 16) + "." + Convert.ToInt32(strIP.Substring(4, 2), 16) + "." + Convert.ToInt32(strIP.Substring(6, 2), 16);
+                            KnxCommunication.KnxNetIPAnotherCommunicate.RouterIP = strIP;
+                        }
+                    } 
+                }
+                catch
+                {
+                    bb = null;
+                    // Unlike the address overload, any exception ends the wait at once with false.
+                    return false;
+                }
+                Thread.Sleep(step);
+                receivedCount++;
+            }
+            else
+            {
+                break;
+            }
+        }
+        return false;
+    }
+
+
+    public static bool Receive(ref byte[] data, int timeOut, bool bl)
+    {
+        int step = 30;
+        byte[] bb = null;
+        int receivedCount = 0;
+        while (true)
+        {
+            bb = null;
+            if (receivedCount * step <= timeOut)
+            {
+                try
+                {
+                    if (receiveQueue.Count > 0)
+                    {
+                        bb = receiveQueue.Dequeue();
+                    }
+                    else
+                    {
+                        bb = null;
+                    }
+                    if (bb != null)
+                    {
+                        Debug.WriteLine("--------" + bb.Length);
+                        // A frame matches only if bytes 2–3 read 0421 and byte 9 is 00.
+                        // Non-matching frames are dropped.
+                        if ((GlobalClass.ByteToHex(bb, 2, 2) == "0421") && (GlobalClass.ByteToHex(bb, 9, 1) == "00"))
+                        {
+                            
+                            data = bb;
+                            return true;
+                                
+                        }
+                    }
+                }
+                catch
+                {
+                    bb = null;
+                    return false;
+                }
+                Thread.Sleep(step);
+                receivedCount++;
+            }
+            else
+            {
+                break;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// This queue is shared by all instances and all static members of the class.
+    /// </summary>
+    private static Queue<byte[]> receiveQueue = new Queue<byte[]>();
+}
