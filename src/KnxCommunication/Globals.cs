@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using System.Net;
 
 using System.Security;
 using System.Runtime.InteropServices;
@@ -15,6 +16,118 @@ public class SP_DEVINFO_DATA
     public Int32 devInst = 0;
     public Int32 reserved = 0;
 
+}
+
+/// <summary>
+/// Hex text, byte and address helpers shared by the frame classes, and the stop flag of a download.
+/// </summary>
+public class GlobalClass
+{
+    /// <summary>
+    /// Set by StopDownload; the send and retry loops give up once it is true.
+    /// </summary>
+    public static bool IsDownloadReturn = false;
+
+    public static string AddLeftZero(string str, int width)
+    {
+        return str.PadLeft(width, '0');
+    }
+
+    public static string AddRightZero(string str, int width)
+    {
+        return str.PadRight(width, '0');
+    }
+
+    public static string ByteToHex(byte[] data)
+    {
+        return ByteToHex(data, 0, data.Length);
+    }
+
+    public static string ByteToHex(byte[] data, int count)
+    {
+        return ByteToHex(data, 0, count);
+    }
+
+    /// <summary>
+    /// Upper-case hex without separators: { 0x06, 0x10 } gives "0610".
+    /// </summary>
+    public static string ByteToHex(byte[] data, int start, int count)
+    {
+        return BitConverter.ToString(data, start, count).Replace("-", "");
+    }
+
+    /// <summary>
+    /// Spaces are ignored and either case is read: "01 13 0d" gives { 0x01, 0x13, 0x0D }.
+    /// </summary>
+    public static byte[] HexToByte(string hex)
+    {
+        hex = hex.Replace(" ", "");
+        byte[] data = new byte[hex.Length / 2];
+        for (int i = 0; i < data.Length; i++)
+        {
+            data[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+        }
+        return data;
+    }
+
+    /// <summary>
+    /// Reads count bytes from start, high byte first.
+    /// </summary>
+    public static int ByteToInt32(byte[] data, int start, int count)
+    {
+        int value = 0;
+        for (int i = start; i < start + count; i++)
+        {
+            value = value * 256 + data[i];
+        }
+        return value;
+    }
+
+    /// <summary>
+    /// Binary text of width digits: 0xC2, 8 gives "11000010".
+    /// </summary>
+    public static string IntToBit(int value, int width)
+    {
+        return AddLeftZero(Convert.ToString(value, 2), width);
+    }
+
+    public static byte[] ByteToByte(byte[] data, int start, int count)
+    {
+        byte[] part = new byte[count];
+        Array.Copy(data, start, part, 0, count);
+        return part;
+    }
+
+    /// <summary>
+    /// "192.168.1.10" gives "C0A8010A".
+    /// </summary>
+    public static string IPaddToHex(string ipAddress)
+    {
+        string hex = "";
+        foreach (string part in ipAddress.Split('.'))
+        {
+            hex += AddLeftZero(Convert.ToInt32(part).ToString("X"), 2);
+        }
+        return hex;
+    }
+
+    /// <summary>
+    /// "C0A8010A" gives "192.168.1.10".
+    /// </summary>
+    public static string HexToIPadd(string hex)
+    {
+        byte[] data = HexToByte(hex);
+        return data[0] + "." + data[1] + "." + data[2] + "." + data[3];
+    }
+
+    /// <summary>
+    /// This machine's IPv4 address, the first its host name resolves to.
+    /// </summary>
+    public static string GetIPAddress()
+    {
+        IPHostEntry localhost = Dns.GetHostByName(Dns.GetHostName());
+        return localhost.AddressList[0].ToString();
+    }
 }
 
 namespace KnxCommunication

@@ -9,7 +9,7 @@ using System.Diagnostics;
 using System.Management;
 
 using Tamir.IPLib;
-using Tamir.IPLib.SharpPcap;
+using static Tamir.IPLib.SharpPcap;
 using Tamir.IPLib.Packets;
 
 namespace KnxCommunication

@@ -1,4 +1,3 @@
-using HidLibrary;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -176,7 +176,7 @@ namespace KnxCommunication
             OnResult(status);
         }
 
-        private void calculationWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void calculationWorker_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
         {
             OnWriteChange(100, e.ProgressPercentage, e.UserState);
         }
