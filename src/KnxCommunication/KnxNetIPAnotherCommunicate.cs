@@ -254,10 +254,10 @@ namespace KnxCommunication
                             }
                         
 
-                            // Percent is the chunk index over the count of full chunks. With 60
+                            // Percent is the chunk index over the count of full chunks, at least 1. With 60
                             // characters that count is 2, so chunks 0, 1 and 2 report 0, 50 and
                             // 100.
-                            calculationWorker.ReportProgress(i * 100 / (sendDataall16.Length / 24), sendData);
+                            calculationWorker.ReportProgress(i * 100 / Math.Max(1, sendDataall16.Length / 24), sendData);
 
                             // Cycles 0 to 15 and goes into each write-memory frame.
                             number = (number + 1) % 16;
@@ -371,7 +371,7 @@ namespace KnxCommunication
                             {
                                 seqNum = 0;
                             }
-                            calculationWorker.ReportProgress(i * 100 / (sendDataall16.Length / 24), sendData);
+                            calculationWorker.ReportProgress(i * 100 / Math.Max(1, sendDataall16.Length / 24), sendData);
 
                             number = (number + 1) % 16;
 
@@ -800,7 +800,7 @@ namespace KnxCommunication
             RouterIPList = new List<String>();
             Send.ipaddr = GlobalClass.GetIPAddress();
             issearch = true;
-            UDPSend udpSend = new UDPSend(3671, "224.0.23.12");
+            UDPSend udpSend = new UDPSend(3671, DownloadIP);
             Send send = new Send();
             udpSend.Send(send.SearchRequest());
             // Responses arriving after these 2 s are no longer added to RouterIPList, although
