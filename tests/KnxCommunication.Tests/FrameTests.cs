@@ -3,9 +3,6 @@ using System.Drawing;
 using KnxCommunication;
 using Xunit;
 
-// The library keeps its state in statics (queues, the HID device, the stop flag): one test at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace KnxCommunication.Tests
 {
     public class FrameTests
