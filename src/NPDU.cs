@@ -37,18 +37,26 @@ sealed class NPDU
 
     public string SetNPDU()
     {
-        int lengthOctet = (EmiID == 1 || EmiID == 2) ? 0x60 | (length & 0x0F) : length;
         int tpci = apci >> 2;
         if (numbered)
         {
             tpci |= 0x40 | sequence << 2;
         }
         string s = "";
-        s += GlobalClass.AddLeftZero(lengthOctet.ToString("X"), 2);
+        s += LengthOctet(EmiID, length);
         s += GlobalClass.AddLeftZero(tpci.ToString("X"), 2);
         s += GlobalClass.AddLeftZero(((apci & 3) << 6 | count).ToString("X"), 2);
         s += dataHex;
         return s;
+    }
+
+    /// <summary>
+    /// The length alone for cEMI; for EMI1/EMI2 the NPCI, hop count 6 and the length.
+    /// </summary>
+    public static string LengthOctet(int emiID, int length)
+    {
+        int octet = (emiID == 1 || emiID == 2) ? 0x60 | (length & 0x0F) : length;
+        return GlobalClass.AddLeftZero(octet.ToString("X"), 2);
     }
 
     public int Length

@@ -23,7 +23,7 @@ sealed class SendRecive
     /// </summary>
     public string SendConn(int srcAddress, int dstAddress, bool isConn)
     {
-        return Frame(srcAddress, dstAddress, Ctrl, LengthOctet(0) + (isConn ? "80" : "81"), 0);
+        return Frame(srcAddress, dstAddress, Ctrl, NPDU.LengthOctet(EmiID, 0) + (isConn ? "80" : "81"), 0);
     }
 
     /// <summary>
@@ -51,16 +51,7 @@ sealed class SendRecive
     /// </summary>
     public string SendReset(int srcAddress, int dstAddress)
     {
-        return Frame(srcAddress, dstAddress, Ctrl, LengthOctet(1) + "4380", 0);
-    }
-
-    /// <summary>
-    /// The NPCI octet: the length alone for cEMI, hop count 6 and the length for EMI1/EMI2.
-    /// </summary>
-    private static string LengthOctet(int length)
-    {
-        int octet = (EmiID == 1 || EmiID == 2) ? 0x60 | length : length;
-        return GlobalClass.AddLeftZero(octet.ToString("X"), 2);
+        return Frame(srcAddress, dstAddress, Ctrl, NPDU.LengthOctet(EmiID, 1) + "4380", 0);
     }
 
     private static string Frame(int srcAddress, int dstAddress, int ctrl, string npdu, int appended)
