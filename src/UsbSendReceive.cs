@@ -19,6 +19,10 @@ class UsbSendReceive
     public static void StartReceive(int vid, int pid, int desAddress)
     {
         UsbSendReceive.desAddress = desAddress;
+        // Both handlers release resetEmiType after setting their own value, so only this job's
+        // handler stays, attached once.
+        hid.DataReceived -= new EventHandler<Report>(emi_datareceived);
+        hid.DataReceived -= new EventHandler<Report>(hid_DataReceived);
         hid.DataReceived += new EventHandler<Report>(hid_DataReceived);
         hid.OpenDevice((ushort)vid, (ushort)pid);
     }
@@ -27,6 +31,8 @@ class UsbSendReceive
     public static void receiveusbdata(int vid, int pid)   //用于获取usb emi1 or emi2
     {
 
+        hid.DataReceived -= new EventHandler<Report>(hid_DataReceived);
+        hid.DataReceived -= new EventHandler<Report>(emi_datareceived);
         hid.DataReceived += new EventHandler<Report>(
         emi_datareceived);
         hid.OpenDevice((ushort)vid, (ushort)pid);

@@ -90,10 +90,11 @@ namespace KnxCommunication.Tests
             Assert.Equal("no connet", KnxUSBCommunicate.showEMI(0x1234, 0x5678));
 
             Assert.Equal("CEMI", KnxUSBCommunicate.showEMI(0x0E77, 0x0104));
-            Assert.True(KnxUSBCommunicate.testusbcommunitcation());
-
             Environment.SetEnvironmentVariable("HIDSTUB_EMI", "02");
             Assert.Equal("EMI 2", KnxUSBCommunicate.showEMI(0x0E77, 0x0104));
+
+            // last: the EMI query it sends is answered after it returns
+            Assert.True(KnxUSBCommunicate.testusbcommunitcation());
             UsbSendReceive.EndReceive();
         }
 
