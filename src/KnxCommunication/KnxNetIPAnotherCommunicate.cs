@@ -133,6 +133,9 @@ namespace KnxCommunication
             GlobalClass.IsDownloadReturn = false;
 
             //初始化处理线程
+            calculationWorker.DoWork -= new DoWorkEventHandler(calculationWorker_DoWork);
+            calculationWorker.ProgressChanged -= new ProgressChangedEventHandler(calculationWorker_ProgressChanged);
+            calculationWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(calculationWorker_RunWorkerCompleted);
             calculationWorker.DoWork += new DoWorkEventHandler(calculationWorker_DoWork);
             calculationWorker.ProgressChanged += new ProgressChangedEventHandler(calculationWorker_ProgressChanged);
             //下载进度的显示

@@ -73,6 +73,9 @@ namespace KnxCommunication
         private void Run(DownloadParams param)
         {
             GlobalClass.IsDownloadReturn = false;
+            calculationWorker.DoWork -= new DoWorkEventHandler(calculationWorker_DoWork);
+            calculationWorker.ProgressChanged -= new ProgressChangedEventHandler(calculationWorker_ProgressChanged);
+            calculationWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(calculationWorker_RunWorkerCompleted);
             calculationWorker.DoWork+=new DoWorkEventHandler(calculationWorker_DoWork); 
             calculationWorker.ProgressChanged +=new ProgressChangedEventHandler(calculationWorker_ProgressChanged); 
             calculationWorker.WorkerReportsProgress = true;

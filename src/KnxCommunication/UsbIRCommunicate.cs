@@ -129,6 +129,7 @@ namespace KnxCommunication
             calculationWorker.ProgressChanged += new ProgressChangedEventHandler(calculationWorker_ProgressChanged);
             calculationWorker.WorkerReportsProgress = true;
             calculationWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(calculationWorker_RunWorkerCompleted);
+            calculationWorker.WorkerSupportsCancellation = true;
             calculationWorker.RunWorkerAsync();
 
         }
@@ -138,8 +139,7 @@ namespace KnxCommunication
         /// </summary>
         public void StopReceive()
         {
-            // This only sets the cancellation flag; the read loop never checks it, so the read
-            // still runs to completion or failure.
+            // The read loop checks the flag before each packet request.
             calculationWorker.CancelAsync();
         }
         #region 私有方法
@@ -209,6 +209,11 @@ namespace KnxCommunication
                 irLen -= 11;
                 while (irLen > 0)
                 {
+                    if (calculationWorker.CancellationPending)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
                     // Cleared again per packet so each wait matches only the reply to this
                     // request.
                     UsbIRSendReceive.resetIRUSB.Reset();

@@ -11,8 +11,9 @@
  *   HIDSTUB_IRCODE   hex text of the code the IR learner holds
  *   HIDSTUB_LOG      file that gets one line per recorded memory write ("write AAAA DATA") or restart
  *
- * A device does what the reports written to it ask: KNX USB reports (01 13 ...) are answered as a
- * KNX USB interface with one device behind it, IR reports (01 F2 ...) as the IR learner.
+ * A device answers only what it is: the IR learners 1FC9:0003 and 0471:0666 answer IR reports
+ * (01 F2 ...), every other device answers KNX USB reports (01 13 ...) as a KNX USB interface with one
+ * device behind it.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -280,6 +281,7 @@ static void irRequest(device *d, const uint8_t *r)
 int WriteFile(void *handle, const uint8_t *buffer, uint32_t length, uint32_t *written, void *overlapped)
 {
     device *d = handle;
+    int irLearner = (d->vid == 0x1FC9 && d->pid == 0x0003) || (d->vid == 0x0471 && d->pid == 0x0666);
     uint8_t r[REPORT_LENGTH] = { 0 };
     memcpy(r, buffer, length < REPORT_LENGTH ? length : REPORT_LENGTH);
     pthread_mutex_lock(&d->lock);
@@ -287,15 +289,16 @@ int WriteFile(void *handle, const uint8_t *buffer, uint32_t length, uint32_t *wr
         pthread_mutex_unlock(&d->lock);
         return 0;
     }
-    if (r[0] == 0x01 && r[1] == 0x13 && r[7] == 0x0F && r[8] == 0x01 && r[11] == 0x01) {
+    if (irLearner) {
+        if (r[0] == 0x01 && r[1] == 0xF2)
+            irRequest(d, r);
+    } else if (r[0] == 0x01 && r[1] == 0x13 && r[7] == 0x0F && r[8] == 0x01 && r[11] == 0x01) {
         /* Device Feature Get, supported EMI type: answered with a Device Feature Response */
         uint8_t response[] = { 0x01, 0x13, 0x0B, 0x00, 0x08, 0x00, 0x03, 0x0F, 0x02, 0x00, 0x00, 0x01, 0x00,
                                (uint8_t)environmentNumber("HIDSTUB_EMI", 0x04) };
         answer(d, response, sizeof response);
     } else if (r[0] == 0x01 && r[1] == 0x13 && r[7] == 0x01) {
         knxTunnel(d, r);
-    } else if (r[0] == 0x01 && r[1] == 0xF2) {
-        irRequest(d, r);
     }
     pthread_mutex_unlock(&d->lock);
     *written = length;

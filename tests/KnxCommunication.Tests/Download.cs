@@ -12,12 +12,13 @@ namespace KnxCommunication.Tests
         public readonly List<int> Progress = new List<int>();
         public readonly List<object> Reports = new List<object>();
         public CompleteStatus? Result;
+        public int Results;
         private readonly ManualResetEvent done = new ManualResetEvent(false);
 
         public Download(IKnxCommunicate communicate)
         {
             communicate.ProgressChanged += e => { lock (Progress) { Progress.Add(e.CurValue); Reports.Add(e.SrcInfo); } };
-            communicate.DownloadResult += e => { Result = e.Result; done.Set(); };
+            communicate.DownloadResult += e => { Result = e.Result; Interlocked.Increment(ref Results); done.Set(); };
         }
 
         public CompleteStatus? Wait(int seconds)

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 using Xunit;
 using Device = KnxNetIPDevice.KnxNetIPDevice;
@@ -45,6 +46,14 @@ namespace KnxCommunication.Tests
                 Assert.Equal(Writes30, device.Writes);
                 Download.WaitFor(() => device.Restarts == 1);
                 Assert.Equal(1, device.Restarts);
+
+                // a second download on the same communicator runs once
+                download = new Download(communicate);
+                communicate.DownloadInfoToDevice(Src, Dst, Download.Data(5), DeviceIP, 3671, 0x0200);
+
+                Assert.Equal(CompleteStatus.Success, download.Wait(30));
+                Assert.Equal(1, download.Results);
+                Assert.Equal(Writes30.Concat(new[] { "0200 0102030405" }), device.Writes);
             }
         }
 
@@ -96,12 +105,13 @@ namespace KnxCommunication.Tests
                 Download.WaitFor(() => device.Restarts == 1);
                 Assert.Equal(1, device.Restarts);
 
-                // fewer bytes than one block
-                download = new Download(communicate = new KnxNetIPAnotherCommunicate());
+                // fewer bytes than one block, on the same communicator
+                download = new Download(communicate);
                 communicate.DownloadInfoToDevice(Src, Dst, Download.Data(5), DeviceIP, 3671, 0x0200);
 
                 Assert.Equal(CompleteStatus.Success, download.Wait(30));
-                Assert.Equal("0200 0102030405", device.Writes[3]);
+                Assert.Equal(1, download.Results);
+                Assert.Equal(Writes30.Concat(new[] { "0200 0102030405" }), device.Writes);
             }
         }
 

@@ -106,6 +106,7 @@ namespace KnxCommunication.Tests
 
             Assert.True(UsbIRCommunicate.LoadIR(0x1FC9, 0x0003));
             Assert.False(UsbIRCommunicate.LoadIR(0x1234, 0x5678));
+            Assert.False(UsbIRCommunicate.LoadIR(0x0E77, 0x0104));
 
             byte[] code = Download.Data(30);
             Environment.SetEnvironmentVariable("HIDSTUB_IRCODE", BitConverter.ToString(code).Replace("-", ""));
@@ -133,6 +134,24 @@ namespace KnxCommunication.Tests
             Assert.Equal(CompleteStatus.Success, result);
             Thread.Sleep(200);
             Assert.Equal(code, received);
+
+            // a 300-byte code takes 22 reports; stopped after the first, the read ends at once
+            Environment.SetEnvironmentVariable("HIDSTUB_IRCODE", BitConverter.ToString(new byte[300]).Replace("-", ""));
+            ir = new UsbIRCommunicate();
+            int reports = 0;
+            ManualResetEvent first = new ManualResetEvent(false);
+            done.Reset();
+            ir.ProgressChanged += e => { Interlocked.Increment(ref reports); first.Set(); };
+            ir.DownloadResult += e => { result = e.Result; done.Set(); };
+
+            ir.ReceiveIRCode(0x1FC9, 0x0003);
+            Assert.True(first.WaitOne(5000));
+            ir.StopReceive();
+
+            Assert.True(done.WaitOne(2000));
+            Assert.NotEqual(CompleteStatus.Success, result);
+            Assert.True(reports < 5);
+            Assert.True(UsbIRCommunicate.LoadIR(0x1FC9, 0x0003));
         }
     }
 }
