@@ -30,12 +30,14 @@ namespace KnxCommunication.Tests
             Thread.Sleep(1500);
         }
 
-        [Fact]
-        public void RoutingDownloadWritesEveryBlockAndRestarts()
+        /// <summary>
+        /// Two downloads on one communicator: 30 bytes and a restart, then fewer bytes than one
+        /// block. Each block is written once and each download raises DownloadResult once.
+        /// </summary>
+        private static void DownloadTwice(IKnxCommunicate communicate)
         {
             using (Device device = new Device(DeviceIP, 3671, Dst))
             {
-                KnxNetIPCommunicate communicate = new KnxNetIPCommunicate();
                 communicate.IsSendReset = true;
                 Download download = new Download(communicate);
 
@@ -47,7 +49,6 @@ namespace KnxCommunication.Tests
                 Download.WaitFor(() => device.Restarts == 1);
                 Assert.Equal(1, device.Restarts);
 
-                // a second download on the same communicator runs once
                 download = new Download(communicate);
                 communicate.DownloadInfoToDevice(Src, Dst, Download.Data(5), DeviceIP, 3671, 0x0200);
 
@@ -55,6 +56,12 @@ namespace KnxCommunication.Tests
                 Assert.Equal(1, download.Results);
                 Assert.Equal(Writes30.Concat(new[] { "0200 0102030405" }), device.Writes);
             }
+        }
+
+        [Fact]
+        public void RoutingDownloadWritesEveryBlockAndRestarts()
+        {
+            DownloadTwice(new KnxNetIPCommunicate());
         }
 
         [Fact]
@@ -92,27 +99,7 @@ namespace KnxCommunication.Tests
         public void TunnellingDownloadSearchesConnectsAndWrites()
         {
             StartCapture();
-            using (Device device = new Device(DeviceIP, 3671, Dst))
-            {
-                KnxNetIPAnotherCommunicate communicate = new KnxNetIPAnotherCommunicate();
-                communicate.IsSendReset = true;
-                Download download = new Download(communicate);
-
-                communicate.DownloadInfoToDevice(Src, Dst, Download.Data(30), DeviceIP, 3671, 0x0100);
-
-                Assert.Equal(CompleteStatus.Success, download.Wait(30));
-                Assert.Equal(Writes30, device.Writes);
-                Download.WaitFor(() => device.Restarts == 1);
-                Assert.Equal(1, device.Restarts);
-
-                // fewer bytes than one block, on the same communicator
-                download = new Download(communicate);
-                communicate.DownloadInfoToDevice(Src, Dst, Download.Data(5), DeviceIP, 3671, 0x0200);
-
-                Assert.Equal(CompleteStatus.Success, download.Wait(30));
-                Assert.Equal(1, download.Results);
-                Assert.Equal(Writes30.Concat(new[] { "0200 0102030405" }), device.Writes);
-            }
+            DownloadTwice(new KnxNetIPAnotherCommunicate());
         }
 
         [Fact]
