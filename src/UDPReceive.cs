@@ -18,7 +18,8 @@ class UDPReceive : IDisposable
         {
             // The queue is static, so disposing any instance clears pending frames for every
             // caller.
-            receiveQueue.Clear();
+            lock (receiveQueue)
+                receiveQueue.Clear();
         }
         catch { }
     }
@@ -29,7 +30,8 @@ class UDPReceive : IDisposable
     /// <param name="receiveData"></param>
     public static void OnReceive(byte[] receiveData)
     {
-        receiveQueue.Enqueue(receiveData);
+        lock (receiveQueue)
+            receiveQueue.Enqueue(receiveData);
     }
 
     /// <summary>
@@ -37,7 +39,8 @@ class UDPReceive : IDisposable
     /// </summary>
     public static void ClearQueueData()
     {
-        receiveQueue.Clear();
+        lock (receiveQueue)
+            receiveQueue.Clear();
     }
 
     /// <summary>
@@ -76,13 +79,16 @@ class UDPReceive : IDisposable
             {
                 try
                 {
-                    if (receiveQueue.Count > 0)
+                    lock (receiveQueue)
                     {
-                        bb = receiveQueue.Dequeue();
-                    }
-                    else
-                    {
-                        bb = null;
+                        if (receiveQueue.Count > 0)
+                        {
+                            bb = receiveQueue.Dequeue();
+                        }
+                        else
+                        {
+                            bb = null;
+                        }
                     }
                     if (bb != null)
                     {
@@ -128,13 +134,16 @@ class UDPReceive : IDisposable
             {
                 try
                 {
-                    if (receiveQueue.Count > 0)
+                    lock (receiveQueue)
                     {
-                        bb = receiveQueue.Dequeue();
-                    }
-                    else
-                    {
-                        bb = null;
+                        if (receiveQueue.Count > 0)
+                        {
+                            bb = receiveQueue.Dequeue();
+                        }
+                        else
+                        {
+                            bb = null;
+                        }
                     }
                     if (bb != null)
                     {
@@ -148,9 +157,8 @@ class UDPReceive : IDisposable
                 }
                 catch
                 {
+                    // As in the address overload, a frame too short to read does not end the wait.
                     bb = null;
-                    // Unlike the address overload, any exception ends the wait at once with false.
-                    return false;
                 }
                 Thread.Sleep(step);
                 receivedCount++;
@@ -176,13 +184,16 @@ class UDPReceive : IDisposable
             {
                 try
                 {
-                    if (receiveQueue.Count > 0)
+                    lock (receiveQueue)
                     {
-                        bb = receiveQueue.Dequeue();
-                    }
-                    else
-                    {
-                        bb = null;
+                        if (receiveQueue.Count > 0)
+                        {
+                            bb = receiveQueue.Dequeue();
+                        }
+                        else
+                        {
+                            bb = null;
+                        }
                     }
                     if (bb != null)
                     {
@@ -201,7 +212,6 @@ class UDPReceive : IDisposable
                 catch
                 {
                     bb = null;
-                    return false;
                 }
                 Thread.Sleep(step);
                 receivedCount++;
@@ -215,7 +225,8 @@ class UDPReceive : IDisposable
     }
 
     /// <summary>
-    /// This queue is shared by all instances and all static members of the class.
+    /// This queue is shared by all instances and all static members of the class, and by the
+    /// receiving thread and the download worker: every use of it holds its lock.
     /// </summary>
     private static Queue<byte[]> receiveQueue = new Queue<byte[]>();
 }

@@ -166,7 +166,9 @@ namespace KnxCommunication
             // response, with several it uses SelectRouterIP, and with none the result is false.
             // The result is a bool that RunWorkerCompleted reads.
             bool succes = true;
-            
+            // Only a connect response to this download's request counts.
+            isconnsurver = false;
+
             // Blocks for about 2 s. RouterIPList and RouterIP are filled by the capture thread,
             // not here.
             getServerList();   //先搜索路由器
@@ -267,7 +269,7 @@ namespace KnxCommunication
 
                             // After the last chunk a closing tunnelling frame is sent with the
                             // next sequence number. With reset enabled, an open, reset and close
-                            // triple follows using the three numbers after that.
+                            // triple follows using the three numbers after that, wrapping past 255.
                             if (isLastData == true)
                             {
                                 calculationWorker.ReportProgress(100, sendData);
@@ -280,13 +282,13 @@ namespace KnxCommunication
                                 if (downloadParams.IsSendReset)
                                 {
                                     System.Threading.Thread.Sleep(20);
-                                    udpSend.Sendmore(send.TUNNLING_Request(downloadParams.SrcAddress, downloadParams.DstAddress, true, seqNum+1));
+                                    udpSend.Sendmore(send.TUNNLING_Request(downloadParams.SrcAddress, downloadParams.DstAddress, true, (seqNum + 1) % 256));
 
                                     System.Threading.Thread.Sleep(20);
-                                    udpSend.Sendmore(send.SendResetWithTUNNLING(downloadParams.SrcAddress, downloadParams.DstAddress,seqNum+2));
+                                    udpSend.Sendmore(send.SendResetWithTUNNLING(downloadParams.SrcAddress, downloadParams.DstAddress, (seqNum + 2) % 256));
 
                                     System.Threading.Thread.Sleep(20);
-                                    udpSend.Sendmore(send.TUNNLING_Request(downloadParams.SrcAddress, downloadParams.DstAddress, false, seqNum + 3));
+                                    udpSend.Sendmore(send.TUNNLING_Request(downloadParams.SrcAddress, downloadParams.DstAddress, false, (seqNum + 3) % 256));
                                 }
                                 break;
                             }
@@ -305,7 +307,9 @@ namespace KnxCommunication
             else if (RouterIPList.Count > 1)
             {
                 // Same steps as the single-router branch, but every frame goes to the router
-                // chosen in SelectRouterIP.
+                // chosen in SelectRouterIP. It becomes RouterIP, so that the capture thread takes its
+                // replies and the disconnect goes to it.
+                RouterIP = SelectRouterIP;
                 Debug.WriteLine("路由IP" + SelectRouterIP);
 
                 //得到发送数据并转化为16进制数
@@ -389,13 +393,13 @@ namespace KnxCommunication
                                 if (downloadParams.IsSendReset)
                                 {
                                     System.Threading.Thread.Sleep(20);
-                                    udpSend.Sendmore(send.TUNNLING_Request(downloadParams.SrcAddress, downloadParams.DstAddress, true, seqNum+1));
+                                    udpSend.Sendmore(send.TUNNLING_Request(downloadParams.SrcAddress, downloadParams.DstAddress, true, (seqNum + 1) % 256));
 
                                     System.Threading.Thread.Sleep(20);
-                                    udpSend.Sendmore(send.SendResetWithTUNNLING(downloadParams.SrcAddress, downloadParams.DstAddress,seqNum+2));
+                                    udpSend.Sendmore(send.SendResetWithTUNNLING(downloadParams.SrcAddress, downloadParams.DstAddress, (seqNum + 2) % 256));
 
                                     System.Threading.Thread.Sleep(20);
-                                    udpSend.Sendmore(send.TUNNLING_Request(downloadParams.SrcAddress, downloadParams.DstAddress, false, seqNum + 3));
+                                    udpSend.Sendmore(send.TUNNLING_Request(downloadParams.SrcAddress, downloadParams.DstAddress, false, (seqNum + 3) % 256));
                                 }
                                 break;
                             }
@@ -460,12 +464,13 @@ namespace KnxCommunication
             //如果连上了，就断开
             if (isconnsurver != false)
             {
-                // The disconnect goes to RouterIP with the channel ID from the last connect
-                // response, and it is sent whether the download succeeded or not.
+                // The disconnect goes to RouterIP, the router in use, with the channel ID from the
+                // last connect response, and it is sent whether the download succeeded or not.
                 UDPSend udpSend = new UDPSend(3671, RouterIP);
                 Send send = new Send();
                 int channel = Convert.ToInt32(Send.ChannelID);
                 udpSend.Sendmore(send.DisconnectRequest(channel));
+                udpSend.Dispose();
             }
             OnResult(status);
 
@@ -473,8 +478,8 @@ namespace KnxCommunication
         }
         #region 调用事件触发
         /// <summary>
-        /// ProgressChanged and DownloadResult are invoked without a null check, so both need a
-        /// subscriber before a download starts.
+        /// ProgressChanged is raised only when it has a subscriber. DownloadResult is invoked
+        /// without a null check, so it needs a subscriber before a download starts.
         /// </summary>
         private void OnWriteChange(int maxValue, int curValue, object obj)
         {
@@ -482,7 +487,8 @@ namespace KnxCommunication
             e.MaxValue = maxValue;
             e.CurValue = curValue;
             e.SrcInfo = obj;
-            ProgressChanged(e);
+            if (ProgressChanged != null)
+                ProgressChanged(e);
         }
 
         private void OnResult(CompleteStatus value)
@@ -507,6 +513,7 @@ namespace KnxCommunication
                 Send send = new Send();
                 int channel = Convert.ToInt32(Send.ChannelID);
                 udpSend.Sendmore(send.DisconnectRequest(channel));
+                udpSend.Dispose();
             }
             // Any later WirteOneInfoToDevice call returns true without sending, so the loop
             // reaches its cancellation check quickly.
@@ -536,8 +543,8 @@ namespace KnxCommunication
             byte[] udpData = GlobalClass.HexToByte(sendData2);
 
             udpSend.Sendmore(udpData);
-                // These 40 ms are the whole wait for the acknowledgement. The capture thread must
-                // have stored it in ReceiveData by then.
+                // The capture thread stores the acknowledgement in ReceiveData. It is checked after
+                // 40 ms and then up to three more times, 40 ms apart.
                 System.Threading.Thread.Sleep(40);
                 #region 接收数据的处理
                 // Success needs byte 8 of the stored frame to equal this chunk's sequence number
@@ -558,7 +565,7 @@ namespace KnxCommunication
                         }
                         else
                         {
-                            continue;
+                            System.Threading.Thread.Sleep(40);
                         }
                     }
                 }
@@ -650,9 +657,15 @@ namespace KnxCommunication
                     // Opens in promiscuous mode with a 1 ms read timeout. The "ip" filter passes
                     // all IP traffic, and ports are checked in the handler.
                     device.PcapOpen(true, 1);
-                    device.PcapSetFilter("ip");
-                    device.PcapCapture(-1);
-                    device.PcapClose();
+                    try
+                    {
+                        device.PcapSetFilter("ip");
+                        device.PcapCapture(-1);
+                    }
+                    finally
+                    {
+                        device.PcapClose();
+                    }
                 }
                 else
                 {
@@ -666,9 +679,15 @@ namespace KnxCommunication
                         {
                             device.PcapOnPacketArrival += new PacketArrivalEvent(device_PcapOnPacketArrival); //当收到一个数据包后触发事件5
                             device.PcapOpen(true, 1);
-                            device.PcapSetFilter("ip");
-                            device.PcapCapture(-1);
-                            device.PcapClose();
+                            try
+                            {
+                                device.PcapSetFilter("ip");
+                                device.PcapCapture(-1);
+                            }
+                            finally
+                            {
+                                device.PcapClose();
+                            }
                             break;
                         }
                     }
@@ -771,6 +790,7 @@ namespace KnxCommunication
                             UDPSend udpSend = new UDPSend(3671, RouterIP);
                             connheader.GetConnectHerder(GlobalClass.ByteToByte(recedata, 6, 4));
                             udpSend.Sendmore(send.TunnelingACK(connheader.ID,connheader.Num));
+                            udpSend.Dispose();
 
                             if (recedata.Length >= 20 && recedata[18] == 0x00 && recedata[19] == 0x80)
                             {
@@ -806,6 +826,7 @@ namespace KnxCommunication
             UDPSend udpSend = new UDPSend(3671, DownloadIP);
             Send send = new Send();
             udpSend.Send(send.SearchRequest());
+            udpSend.Dispose();
             // Responses arriving after these 2 s are no longer added to RouterIPList, although
             // RouterIP is still updated.
             System.Threading.Thread.Sleep(2000);

@@ -29,7 +29,8 @@ namespace KnxCommunication
             ev.MaxValue = maxValue;
             ev.CurValue = curValue;
             ev.SrcInfo = obj;
-            this.ProgressChanged(ev);
+            if (this.ProgressChanged != null)
+                this.ProgressChanged(ev);
         }
 
         public event DownloadResultHander DownloadResult;
@@ -153,8 +154,9 @@ namespace KnxCommunication
                 udpSend.Send(send.SendConn(param.SrcAddress, param.DstAddress, false));
 
                 // A reset needs its own connect and disconnect around it, because the write
-                // session has already been closed.
-                if (param.IsSendReset)
+                // session has already been closed. It follows only a download that wrote every
+                // block.
+                if (param.IsSendReset && isSuccess && !e.Cancel)
                 {
                     udpSend.Send(send.SendConn(param.SrcAddress, param.DstAddress, true));
                     udpSend.Send(send.SendReset(param.SrcAddress, param.DstAddress));
@@ -389,10 +391,11 @@ namespace KnxCommunication
             {
                 try
                 {
-                    // A fixed request frame is sent and the capture thread gets one second to set
-                    // isconnect from a matching reply, so the result depends on startthread having
-                    // been called first.
-                    string sendStr = "06 10 02 05 00 1A 08 01 C0 A8 0A 2D 09 8D 08 01 C0 A8 0A 2D 09 8E 04 04 02 00";
+                    // A connect request whose endpoints carry this machine's address, so the reply
+                    // comes back here, and the capture thread gets one second to set isconnect from
+                    // it; the result depends on startthread having been called first.
+                    string ipHex = GlobalClass.IPaddToHex(GlobalClass.GetIPAddress());
+                    string sendStr = "06 10 02 05 00 1A 08 01 " + ipHex + " 09 8D 08 01 " + ipHex + " 09 8E 04 04 02 00";
                     byte[] sendBy = GlobalClass.HexToByte(sendStr);
                     Send send = new Send();
                     udpSend.Send(sendBy);
@@ -441,14 +444,18 @@ namespace KnxCommunication
 
                 // Open the device for capturing 
                 device.PcapOpen(true, 1000);
+                try
+                {
+                    // Set the filter to IP packets
+                    device.PcapSetFilter("ip");
 
-                // Set the filter to IP packets
-                device.PcapSetFilter("ip");
-
-                //Start capturing 
-                device.PcapCapture(-1);
-
-                device.PcapClose();
+                    //Start capturing 
+                    device.PcapCapture(-1);
+                }
+                finally
+                {
+                    device.PcapClose();
+                }
             }
             catch
             {
@@ -552,6 +559,7 @@ namespace KnxCommunication
             {
                 BitFlash[i] = Convert.ToByte(hexStr.Substring(i * 8, 8), 2);
             }
+            bt.Dispose();
             return BitFlash;
         }
 

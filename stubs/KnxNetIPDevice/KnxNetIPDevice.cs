@@ -77,7 +77,8 @@ namespace KnxNetIPDevice
         }
 
         /// <summary>
-        /// Replies go to the datagram's source, never to the HPAI it carries.
+        /// A connect response goes to the control endpoint of the request, as a router sends it,
+        /// and only when that is a loopback address; every other reply goes to the datagram's source.
         /// </summary>
         private void Answer(byte[] frame, IPEndPoint remote)
         {
@@ -87,7 +88,10 @@ namespace KnxNetIPDevice
                     Reply(remote, 0x0202, Hpai());
                     break;
                 case 0x0205: // CONNECT_REQUEST: channel, status, data endpoint, CRD with the address
-                    Reply(remote, 0x0206, Concat(new byte[] { ChannelID, 0x00 }, Hpai(), new byte[] { 0x04, 0x04, (byte)(address >> 8), (byte)address }));
+                    // the response goes to the control endpoint the request names, if on this machine
+                    if (frame[8] == 127)
+                        Reply(new IPEndPoint(new IPAddress(new[] { frame[8], frame[9], frame[10], frame[11] }), frame[12] << 8 | frame[13]), 0x0206,
+                              Concat(new byte[] { ChannelID, 0x00 }, Hpai(), new byte[] { 0x04, 0x04, (byte)(address >> 8), (byte)address }));
                     break;
                 case 0x0209: // DISCONNECT_REQUEST
                     Reply(remote, 0x020A, new byte[] { frame[6], 0x00 });

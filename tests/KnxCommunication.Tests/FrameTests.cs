@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Threading;
 using KnxCommunication;
 using Xunit;
 
@@ -73,6 +74,24 @@ namespace KnxCommunication.Tests
 
             UDPReceive.OnReceive(other);
             Assert.False(UDPReceive.Receive(ref data, 100, 0x1001, 0x1101));
+
+            // frames the receiving thread queues while the download takes them all arrive
+            ManualResetEvent started = new ManualResetEvent(false);
+            Thread receiving = new Thread(() =>
+            {
+                for (int i = 0; i < 1000000; i++)
+                {
+                    UDPReceive.OnReceive(match);
+                    if (i == 0)
+                        started.Set();
+                }
+            });
+            receiving.Start();
+            started.WaitOne();
+            int taken = 0;
+            while (UDPReceive.Receive(ref data, 300, 0x1001, 0x1101))
+                taken++;
+            Assert.Equal(1000000, taken);
         }
     }
 }

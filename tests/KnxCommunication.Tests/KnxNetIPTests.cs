@@ -80,18 +80,23 @@ namespace KnxCommunication.Tests
         }
 
         [Fact]
-        public void StoppingARoutingDownloadEndsAsCancel()
+        public void StoppingARoutingDownloadEndsAsCancelWithoutRestart()
         {
             using (Device device = new Device(DeviceIP, 3671, Dst))
             {
                 KnxNetIPCommunicate communicate = new KnxNetIPCommunicate();
+                communicate.IsSendReset = true;
                 Download download = new Download(communicate);
-                communicate.ProgressChanged += e => communicate.StopDownload();
 
                 communicate.DownloadInfoToDevice(Src, Dst, Download.Data(120), DeviceIP, 3671, 0x0100);
+                // stopped once the first block is in
+                Download.WaitFor(() => device.Writes.Count > 0);
+                communicate.StopDownload();
 
                 Assert.Equal(CompleteStatus.Cancel, download.Wait(30));
                 Assert.True(device.Writes.Count < 10);
+                // no restart after part of the data
+                Assert.Equal(0, device.Restarts);
             }
         }
 
@@ -100,6 +105,33 @@ namespace KnxCommunication.Tests
         {
             StartCapture();
             DownloadTwice(new KnxNetIPAnotherCommunicate());
+
+            // Two routers answer the search and the selected one answered first. 253 blocks take
+            // the sequence numbers of the restart past 255.
+            using (Device selected = new Device(DeviceIP, 3671, Dst))
+            using (Device other = new Device("127.0.0.3", 3671, Dst))
+            {
+                KnxNetIPAnotherCommunicate.SelectRouterIP = DeviceIP;
+                KnxNetIPAnotherCommunicate communicate = new KnxNetIPAnotherCommunicate();
+                communicate.IsSendReset = true;
+                Download download = new Download(communicate);
+                new Thread(() =>
+                {
+                    Download.WaitFor(() => KnxNetIPAnotherCommunicate.issearch);
+                    Thread.Sleep(200);
+                    using (UDPSend search = new UDPSend(3671, "127.0.0.3"))
+                        search.Send(new Send().SearchRequest());
+                }).Start();
+
+                communicate.DownloadInfoToDevice(Src, Dst, Download.Data(253 * 12), DeviceIP, 3671, 0x0300);
+
+                Assert.Equal(CompleteStatus.Success, download.Wait(60));
+                Assert.Equal(2, KnxNetIPAnotherCommunicate.RouterIPList.Count);
+                Assert.Equal(253, selected.Writes.Count);
+                Download.WaitFor(() => selected.Restarts == 1);
+                Assert.Equal(1, selected.Restarts);
+                Assert.Empty(other.Writes);
+            }
         }
 
         [Fact]
