@@ -32,7 +32,7 @@ public struct SP_DEVICE_INTERFACE_DATA
     public int cbSize;
     public Guid interfaceClassGuid;
     public int flags;
-    public int reserved;
+    public IntPtr reserved;
 }
 public enum DIGCF
 {

@@ -6,6 +6,9 @@ class UsbSendReceive
 {
     private static int desAddress;
     static Hid hid = new Hid();
+    /// <summary>
+    /// Filled by the device's reading thread and read by the caller's: every use holds its lock.
+    /// </summary>
     static Queue<byte[]> ReceiveQueue = new Queue<byte[]>();
     //接收数据停止阻塞队列
     public static AutoResetEvent resetEmiType = new AutoResetEvent(false);
@@ -48,7 +51,8 @@ class UsbSendReceive
     public static bool WriteInfo(string dataStr)
     {
         // Stale replies are discarded so the next read belongs to this request.
-        ReceiveQueue.Clear();
+        lock (ReceiveQueue)
+            ReceiveQueue.Clear();
         
         byte[] SendByte = GlobalClass.HexToByte(dataStr);
         int count=0;
@@ -79,7 +83,8 @@ class UsbSendReceive
     {
         // Every report is queued here, even those that are not a format reply.
         byte[] Content = e.reportBuff;
-        ReceiveQueue.Enqueue(Content);
+        lock (ReceiveQueue)
+            ReceiveQueue.Enqueue(Content);
         if (Content[7] == 0x0f && Content[8] == 0x02)
         {
             
@@ -126,13 +131,15 @@ class UsbSendReceive
         {
             if (ReceiveContent[15] * 256 + ReceiveContent[16] == desAddress)
             {
-                ReceiveQueue.Enqueue(ReceiveContent);
+                lock (ReceiveQueue)
+                    ReceiveQueue.Enqueue(ReceiveContent);
             }
         }
             // 增加源地址判断
         else if (ReceiveContent[13] * 256 + ReceiveContent[14] == desAddress)
         {
-                ReceiveQueue.Enqueue(ReceiveContent);
+                lock (ReceiveQueue)
+                    ReceiveQueue.Enqueue(ReceiveContent);
         }
         
         // Format detection runs on every report, queued or not. EMI 1/2 set AckIndex 18 and cEMI
@@ -171,11 +178,14 @@ class UsbSendReceive
             // Returns null when the queue is empty or on any exception.
             try
             {
-                if (ReceiveQueue.Count > 0)
+                lock (ReceiveQueue)
                 {
-                    return ReceiveQueue.Dequeue();
+                    if (ReceiveQueue.Count > 0)
+                    {
+                        return ReceiveQueue.Dequeue();
+                    }
+                    return null;
                 }
-                return null;
             }
             catch
             {

@@ -14,7 +14,7 @@ public class SP_DEVINFO_DATA
     public Int32 cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
     public Guid classGuid = Guid.Empty;
     public Int32 devInst = 0;
-    public Int32 reserved = 0;
+    public IntPtr reserved = IntPtr.Zero;
 
 }
 
@@ -206,6 +206,10 @@ namespace KnxCommunication
             {
                 // Null here means either a failure or a query that returned no rows.
                 return null;
+            }
+            finally
+            {
+                conn.Close();
             }
         }
     }

@@ -31,9 +31,9 @@ namespace KnxCommunication
             e.MaxValue = maxValue;
             e.CurValue = curValue;
             e.SrcInfo = obj;
-            // The delegate is called directly, so a ProgressChanged subscriber must exist before a
-            // download starts.
-            progressChangedHandler(e);
+            // Raised only when a ProgressChanged subscriber exists.
+            if (progressChangedHandler != null)
+                progressChangedHandler(e);
         }
 
         private DownloadResultHander downloadResultHandler;
@@ -54,7 +54,8 @@ namespace KnxCommunication
             DownloadResultEventArgs e = new DownloadResultEventArgs();
             e.Result = value;
             e.Info = "";
-            // A DownloadResult subscriber must exist, for the same reason.
+            // The delegate is called directly, so a DownloadResult subscriber must exist before a
+            // download starts.
             downloadResultHandler(e);
         }
 
@@ -221,7 +222,8 @@ namespace KnxCommunication
                     }
                     if (blDownloadResult)
                     {
-                        if (param.IsSendReset)
+                        // A stopped download wrote only part of the data, so it gets no reset.
+                        if (param.IsSendReset && !e.Cancel)
                         {
                             // The reset gets its own connect/disconnect pair, because the download
                             // connection is already closed.
@@ -302,9 +304,9 @@ namespace KnxCommunication
                 if (GlobalClass.IsDownloadReturn)
                     break;
             }
-            // Reconnecting happens at most once per packet. The recursive call passes isReConnect
-            // true, so it cannot recurse again.
-            if (!isReConnect)
+            // Reconnecting happens at most once per packet, and not after a stop. The recursive call
+            // passes isReConnect true, so it cannot recurse again.
+            if (!isReConnect && !GlobalClass.IsDownloadReturn)
             {
                 if (!blDownloadResult) // 如果没有成功，则重新连接;
                 {

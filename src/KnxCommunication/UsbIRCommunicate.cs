@@ -9,7 +9,7 @@ namespace KnxCommunication
     /// </summary>
     public class UsbIRCommunicate
     {
-        private static BackgroundWorker calculationWorker = new BackgroundWorker();
+        private BackgroundWorker calculationWorker = new BackgroundWorker();
 
         /// <summary>
         /// 查找设备
@@ -87,9 +87,9 @@ namespace KnxCommunication
             e.MaxValue = maxValue;
             e.CurValue = curValue;
             e.SrcInfo = obj;
-            // Raising the event with no subscriber throws, so a handler must be attached before a
-            // read starts.
-            ProgressChanged(e);
+            // Raised only when it has a subscriber.
+            if (ProgressChanged != null)
+                ProgressChanged(e);
         }
         #endregion
 
@@ -108,7 +108,8 @@ namespace KnxCommunication
             DownloadResultEventArgs e = new DownloadResultEventArgs();
             e.Result = value;
             e.Info = "";
-            // Same rule as progress: DownloadResult must have a subscriber.
+            // Raising the event with no subscriber throws, so a DownloadResult handler must be
+            // attached before a read starts.
             DownloadResult(e);
         }
 
@@ -122,8 +123,8 @@ namespace KnxCommunication
         {
 
             UsbIRSendReceive.StartReceive(vendorID, productID);
-            // A new worker is created per read, replacing the shared static one, so StopReceive
-            // only reaches the most recent read.
+            // A new worker is created per read, replacing this instance's previous one, so
+            // StopReceive only reaches the instance's most recent read.
             calculationWorker = new BackgroundWorker();
             calculationWorker.DoWork += new DoWorkEventHandler(calculationWorker_DoWork);
             calculationWorker.ProgressChanged += new ProgressChangedEventHandler(calculationWorker_ProgressChanged);

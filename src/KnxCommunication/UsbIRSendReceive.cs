@@ -8,6 +8,9 @@ namespace KnxCommunication
     class UsbIRSendReceive
     {
         static Hid hidIR;
+        /// <summary>
+        /// Filled by the device's reading thread and read by the caller's: every use holds its lock.
+        /// </summary>
         static Queue<byte[]> ReceiveQueue = new Queue<byte[]>();
 
         //接收数据停止阻塞队列
@@ -18,7 +21,8 @@ namespace KnxCommunication
         {
             // Order matters here: the previous device is closed before a new Hid replaces it.
             // Otherwise the old instance would stay open and keep its handler.
-            ReceiveQueue.Clear();
+            lock (ReceiveQueue)
+                ReceiveQueue.Clear();
             EndReceive();
             hidIR = new Hid();
             hidIR.DataReceived += new EventHandler<Report>(hidIR_DataReceived);
@@ -34,7 +38,8 @@ namespace KnxCommunication
             // reports are dropped, so a waiter is not woken by them.
             if (re[0] == 0x01 && re[1] == 0x84)
             {
-                ReceiveQueue.Enqueue(re);
+                lock (ReceiveQueue)
+                    ReceiveQueue.Enqueue(re);
                 resetIRUSB.Set();
             }
         }
@@ -43,7 +48,8 @@ namespace KnxCommunication
         public static bool WriteInfo(string dataStr)
         {
             // Earlier replies are discarded so the next ReceiveData read belongs to this request.
-            ReceiveQueue.Clear();
+            lock (ReceiveQueue)
+                ReceiveQueue.Clear();
             
             byte[] SendByte = GlobalClass.HexToByte(dataStr);
             int count = 0;
@@ -78,7 +84,8 @@ namespace KnxCommunication
             {
                 hidIR.CloseDevice();
             }
-            ReceiveQueue.Clear();
+            lock (ReceiveQueue)
+                ReceiveQueue.Clear();
         }
 
         //获得接受的数据
@@ -90,11 +97,14 @@ namespace KnxCommunication
                 // treat null as "nothing received yet".
                 try
                 {
-                    if (ReceiveQueue.Count > 0)
+                    lock (ReceiveQueue)
                     {
-                        return ReceiveQueue.Dequeue();
+                        if (ReceiveQueue.Count > 0)
+                        {
+                            return ReceiveQueue.Dequeue();
+                        }
+                        return null;
                     }
-                    return null;
                 }
                 catch
                 {

@@ -2,7 +2,8 @@
  * Stand-in for the Windows HID stack and the USB devices behind it: a KNX USB interface and a USB
  * infrared learner, hardware these machines lack. It serves, under Mono, exactly the setupapi.dll,
  * hid.dll and kernel32.dll calls the library's Hid class makes (KnxCommunication.dll.config maps
- * those DLLs here), with the same arguments and structures.
+ * those DLLs here), with the same arguments and structures; like Windows, the SetupAPI calls refuse a
+ * structure whose size field is not the structure's size in this process.
  *
  * Environment, read when it is needed:
  *   HIDSTUB_DEVICES  present devices as VID:PID in hex, comma separated (default 0E77:0104,1FC9:0003)
@@ -27,8 +28,9 @@
 
 typedef struct { uint32_t data1; uint16_t data2, data3; uint8_t data4[8]; } GUID;
 
-/* as the library declares them (KntUsbStruct.cs) */
-typedef struct { int32_t cbSize; GUID interfaceClassGuid; int32_t flags; int32_t reserved; } SP_DEVICE_INTERFACE_DATA;
+/* as Windows declares them */
+typedef struct { int32_t cbSize; GUID interfaceClassGuid; int32_t flags; uintptr_t reserved; } SP_DEVICE_INTERFACE_DATA;
+typedef struct { int32_t cbSize; GUID classGuid; int32_t devInst; uintptr_t reserved; } SP_DEVINFO_DATA;
 typedef struct { int32_t size; uint16_t vendorID, productID, versionNumber; } HIDD_ATTRIBUTES;
 typedef struct {
     uint16_t usage, usagePage, inputReportByteLength, outputReportByteLength, featureReportByteLength;
@@ -72,7 +74,7 @@ void *SetupDiGetClassDevsW(const GUID *guid, const uint16_t *enumerator, void *p
 
 int SetupDiEnumDeviceInterfaces(void *set, void *info, const GUID *guid, uint32_t index, SP_DEVICE_INTERFACE_DATA *data)
 {
-    if ((int)index >= ((device_set *)set)->count)
+    if (data->cbSize != sizeof *data || (int)index >= ((device_set *)set)->count)
         return 0;
     data->interfaceClassGuid = *guid;
     data->flags = 1;
@@ -81,14 +83,14 @@ int SetupDiEnumDeviceInterfaces(void *set, void *info, const GUID *guid, uint32_
 }
 
 /* The detail data is a 4-byte size followed by the UTF-16 path. */
-int SetupDiGetDeviceInterfaceDetailW(void *set, SP_DEVICE_INTERFACE_DATA *data, void *detail, uint32_t size, uint32_t *required, void *info)
+int SetupDiGetDeviceInterfaceDetailW(void *set, SP_DEVICE_INTERFACE_DATA *data, void *detail, uint32_t size, uint32_t *required, SP_DEVINFO_DATA *info)
 {
     device_set *devices = set;
     char path[64];
     int i, length = snprintf(path, sizeof path, "\\\\?\\hid#vid_%04x&pid_%04x#%d",
-                             devices->vid[data->reserved], devices->pid[data->reserved], data->reserved);
+                             devices->vid[data->reserved], devices->pid[data->reserved], (int)data->reserved);
     *required = 4 + (length + 1) * 2;
-    if (detail == NULL || size < *required)
+    if (detail == NULL || size < *required || (info != NULL && info->cbSize != sizeof *info))
         return 0;
     for (i = 0; i <= length; i++)
         ((uint16_t *)((uint8_t *)detail + 4))[i] = (uint8_t)path[i];

@@ -15,9 +15,10 @@ namespace KnxCommunication.Tests
         public int Results;
         private readonly ManualResetEvent done = new ManualResetEvent(false);
 
-        public Download(IKnxCommunicate communicate)
+        public Download(IKnxCommunicate communicate, bool progress = true)
         {
-            communicate.ProgressChanged += e => { lock (Progress) { Progress.Add(e.CurValue); Reports.Add(e.SrcInfo); } };
+            if (progress)
+                communicate.ProgressChanged += e => { lock (Progress) { Progress.Add(e.CurValue); Reports.Add(e.SrcInfo); } };
             communicate.DownloadResult += e => { Result = e.Result; Interlocked.Increment(ref Results); done.Set(); };
         }
 

@@ -55,6 +55,21 @@ namespace KnxCommunication.Tests
                 Assert.Contains(100, download.Progress);
                 Assert.Equal(Writes30, Recorded());
             }
+
+            // A caller that listens only for the result stops the download once the first block
+            // is in: no restart follows part of the data.
+            File.Delete(log);
+            KnxUSBCommunicate stopped = new KnxUSBCommunicate();
+            stopped.IsSendReset = true;
+            Download result = new Download(stopped, false);
+
+            stopped.DownloadInfoToDevice(Src, Dst, Download.Data(120), "0E77", 0x0104, 0x0100);
+            Download.WaitFor(() => Recorded().Length > 0);
+            stopped.StopDownload();
+
+            Assert.Equal(CompleteStatus.Cancel, result.Wait(30));
+            Assert.InRange(Recorded().Length, 1, 9);
+            Assert.DoesNotContain("restart", Recorded());
         }
 
         [Fact]
