@@ -111,16 +111,16 @@ namespace KnxCommunication
 
             // The worker receives these values as its argument, so it works on a snapshot rather
             // than on the instance fields.
-            DownloadParams downloadParamss = new DownloadParams();
-            downloadParamss.SrcAddress = srcAddress;
-            downloadParamss.DstAddress = dstAddress;
-            downloadParamss.DownloadData = downloadData;
-            downloadParamss.DownloadIP = downloadIP;
-            downloadParamss.DownloadPort = downloadPort;
-            downloadParamss.StartAddress = startAddress;
-            downloadParamss.IsSendReset = isSendReset;
+            DownloadParams downloadParams = new DownloadParams();
+            downloadParams.SrcAddress = srcAddress;
+            downloadParams.DstAddress = dstAddress;
+            downloadParams.DownloadData = downloadData;
+            downloadParams.DownloadIP = downloadIP;
+            downloadParams.DownloadPort = downloadPort;
+            downloadParams.StartAddress = startAddress;
+            downloadParams.IsSendReset = isSendReset;
 
-            Run(downloadParamss);
+            Run(downloadParams);
         }
         /// <summary>
         /// 异步线程，处理数据
@@ -165,7 +165,7 @@ namespace KnxCommunication
             // Searches for routers first. With exactly one router it uses RouterIP from the search
             // response, with several it uses SelectRouterIP, and with none the result is false.
             // The result is a bool that RunWorkerCompleted reads.
-            bool succes = true;
+            bool isSuccess = true;
             // Only a connect response to this download's request counts.
             isconnsurver = false;
 
@@ -180,7 +180,7 @@ namespace KnxCommunication
                 //得到发送数据并转化为16进制数
                 DownloadParams downloadParams = (DownloadParams)e.Argument;
                 // Each byte becomes two hex characters, so a 12-byte chunk below is 24 characters.
-                string sendDataall16 = GlobalClass.ByteToHex(downloadParams.DownloadData);
+                string downloadDataStr = GlobalClass.ByteToHex(downloadParams.DownloadData);
 
                 //创建UDP
                 using (UDPSend udpSend = new UDPSend(3671, RouterIP))
@@ -231,14 +231,14 @@ namespace KnxCommunication
                             // and chunk 2 takes the last 12 and is marked last. With 48 characters
                             // the second full chunk is the last one, because the test is strictly
                             // greater.
-                            if (sendDataall16.Length > 24 * (i + 1))                       //此时要发送的数据大于12个字节
+                            if (downloadDataStr.Length > 24 * (i + 1))                       //此时要发送的数据大于12个字节
                             {
-                                sendData = sendDataall16.Substring(i * 24, 24);
+                                sendData = downloadDataStr.Substring(i * 24, 24);
                             }
                             else
                             {
                                 //要发送的数据小于12个字节
-                                sendData = sendDataall16.Substring(i * 24);
+                                sendData = downloadDataStr.Substring(i * 24);
                                 isLastData = true;
 
                             }
@@ -248,7 +248,7 @@ namespace KnxCommunication
                             // by ref, but it only advances below.
                             if (WirteOneInfoToDevice(sendData, downloadParams.SrcAddress, downloadParams.DstAddress, ref number, downloadParams.StartAddress, isLastData, false, udpSend, send,seqNum) == false)
                             {
-                                succes = false;
+                                isSuccess = false;
                                 break;
                             }
 
@@ -262,7 +262,7 @@ namespace KnxCommunication
                             // Percent is the chunk index over the count of full chunks, at least 1. With 60
                             // characters that count is 2, so chunks 0, 1 and 2 report 0, 50 and
                             // 100.
-                            calculationWorker.ReportProgress(i * 100 / Math.Max(1, sendDataall16.Length / 24), sendData);
+                            calculationWorker.ReportProgress(i * 100 / Math.Max(1, downloadDataStr.Length / 24), sendData);
 
                             // Cycles 0 to 15 and goes into each write-memory frame.
                             number = (number + 1) % 16;
@@ -299,7 +299,7 @@ namespace KnxCommunication
                     {
                         // Any exception while building or sending frames ends with a false result
                         // rather than a worker error.
-                        succes = false;
+                        isSuccess = false;
                     }
                 }
             }
@@ -314,7 +314,7 @@ namespace KnxCommunication
 
                 //得到发送数据并转化为16进制数
                 DownloadParams downloadParams = (DownloadParams)e.Argument;
-                string sendDataall16 = GlobalClass.ByteToHex(downloadParams.DownloadData);
+                string downloadDataStr = GlobalClass.ByteToHex(downloadParams.DownloadData);
 
                 //创建UDP
                 using (UDPSend udpSend = new UDPSend(3671, SelectRouterIP))
@@ -354,14 +354,14 @@ namespace KnxCommunication
                             string sendData = "";
 
                             #region 发送数据的处理
-                            if (sendDataall16.Length > 24 * (i + 1))                       //此时要发送的数据大于12个字节
+                            if (downloadDataStr.Length > 24 * (i + 1))                       //此时要发送的数据大于12个字节
                             {
-                                sendData = sendDataall16.Substring(i * 24, 24);
+                                sendData = downloadDataStr.Substring(i * 24, 24);
                             }
                             else
                             {
                                 //要发送的数据小于12个字节
-                                sendData = sendDataall16.Substring(i * 24);
+                                sendData = downloadDataStr.Substring(i * 24);
                                 isLastData = true;
 
                             }
@@ -369,7 +369,7 @@ namespace KnxCommunication
 
                             if (WirteOneInfoToDevice(sendData, downloadParams.SrcAddress, downloadParams.DstAddress, ref number, downloadParams.StartAddress, isLastData, false, udpSend, send,seqNum) == false)
                             {
-                                succes = false;
+                                isSuccess = false;
                                 break;
                             }
 
@@ -378,7 +378,7 @@ namespace KnxCommunication
                             {
                                 seqNum = 0;
                             }
-                            calculationWorker.ReportProgress(i * 100 / Math.Max(1, sendDataall16.Length / 24), sendData);
+                            calculationWorker.ReportProgress(i * 100 / Math.Max(1, downloadDataStr.Length / 24), sendData);
 
                             number = (number + 1) % 16;
 
@@ -408,16 +408,16 @@ namespace KnxCommunication
                     }
                     catch
                     {
-                        succes = false;
+                        isSuccess = false;
                     }
                 }
             }
             else if (RouterIPList.Count == 0)
             {
                 // No router answered during the search window.
-                succes = false;
+                isSuccess = false;
             }
-            e.Result = succes;
+            e.Result = isSuccess;
         }
 
 
@@ -468,8 +468,7 @@ namespace KnxCommunication
                 // last connect response, and it is sent whether the download succeeded or not.
                 UDPSend udpSend = new UDPSend(3671, RouterIP);
                 Send send = new Send();
-                int channel = Convert.ToInt32(Send.ChannelID);
-                udpSend.Sendmore(send.DisconnectRequest(channel));
+                udpSend.Sendmore(send.DisconnectRequest(Send.ChannelID));
                 udpSend.Dispose();
             }
             OnResult(status);
@@ -511,8 +510,7 @@ namespace KnxCommunication
                 // of its next chunk, and RunWorkerCompleted then sends another disconnect.
                 UDPSend udpSend = new UDPSend(3671, RouterIP);
                 Send send = new Send();
-                int channel = Convert.ToInt32(Send.ChannelID);
-                udpSend.Sendmore(send.DisconnectRequest(channel));
+                udpSend.Sendmore(send.DisconnectRequest(Send.ChannelID));
                 udpSend.Dispose();
             }
             // Any later WirteOneInfoToDevice call returns true without sending, so the loop
@@ -539,8 +537,8 @@ namespace KnxCommunication
                 return true;
             bool isSuccess = false;
             //将数据执行协议转化，如设置源地址，目标地址，数据的起始地址等
-            string sendData2 = send.SendWriteMemoryWithTunnling(srcAddress, dstAddress, number, startAddress, sendData.Length / 2, sendData, seqnum);
-            byte[] udpData = GlobalClass.HexToByte(sendData2);
+            string sendStr = send.SendWriteMemoryWithTunnling(srcAddress, dstAddress, number, startAddress, sendData.Length / 2, sendData, seqnum);
+            byte[] udpData = GlobalClass.HexToByte(sendStr);
 
             udpSend.Sendmore(udpData);
                 // The capture thread stores the acknowledgement in ReceiveData. It is checked after
@@ -645,11 +643,11 @@ namespace KnxCommunication
                 // first IP-enabled adapter's MAC is captured; if none matches, the call returns
                 // and is retried.
                 devices = SharpPcap.GetAllDevices();
-                if (((System.Collections.CollectionBase)devices).Count < 1)
+                if (devices.Count < 1)
                 {
                     return;
                 }
-                if (((System.Collections.CollectionBase)devices).Count == 1)
+                if (devices.Count == 1)
                 {
                     device = devices[0];
                     Debug.WriteLine(device.PcapDescription + " " + getcurrentmac());
@@ -669,13 +667,13 @@ namespace KnxCommunication
                 }
                 else
                 {
-                    for (int index = 0; index < ((System.Collections.CollectionBase)devices).Count; index++)
+                    for (int index = 0; index < devices.Count; index++)
                     {
                         device = devices[index];
-                        NetworkDevice nas = new NetworkDevice(device.PcapName);
-                        Debug.WriteLine(nas.MacAddress);
+                        NetworkDevice networkDevice = new NetworkDevice(device.PcapName);
+                        Debug.WriteLine(networkDevice.MacAddress);
                         Debug.WriteLine(device.PcapDescription + " " + getcurrentmac());
-                        if (nas.MacAddress.Trim() == getcurrentmac())       //比较mac地址
+                        if (networkDevice.MacAddress.Trim() == getcurrentmac())       //比较mac地址
                         {
                             device.PcapOnPacketArrival += new PacketArrivalEvent(device_PcapOnPacketArrival); //当收到一个数据包后触发事件5
                             device.PcapOpen(true, 1);
@@ -759,9 +757,8 @@ namespace KnxCommunication
                             if (recedata[7] == 0x00)
                             {
                                 SeqNum = 0;
-                                byte chm = recedata[6];
-                                Send.ChannelID = chm;
-                                Debug.WriteLine("conn server success"+chm);
+                                Send.ChannelID = recedata[6];
+                                Debug.WriteLine("conn server success"+Send.ChannelID);
                                 isconnsurver = true;
                             }
                         }
