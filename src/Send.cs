@@ -26,9 +26,9 @@ sealed class Send
     private NPDU nPDU;
     private ConnectHeader connHeader;
     //非T拓扑进行复位raw数据包的MC
-    private readonly int mc = 0x29;
+    private readonly int routingMC = 0x29;
     //T拓扑进行复位raw数据包的MC
-    private readonly int MC = 0x11;
+    private readonly int tunnellingMC = 0x11;
     //普通数据读写时的MC
     private readonly int L_Data_Request = 0x11;
     //路由数据请求
@@ -66,7 +66,7 @@ sealed class Send
     /// </summary>
     public byte[] SendConn(int srcAddress, int dstAddress, bool isConn)
     {
-        cEMI = new CEMI(mc, 0x80, 0x60, srcAddress, dstAddress);
+        cEMI = new CEMI(routingMC, 0x80, 0x60, srcAddress, dstAddress);
         // Total length: 6-byte header + cEMI + 2 trailing bytes ("0080" or "0081").
         header = new NetipHeader(routing, 6 + cEMI.Length + 2);
         if (isConn)
@@ -106,8 +106,7 @@ sealed class Send
         cEMI = new CEMI(L_Data_Request, 0x80, 0x60, srcAddress, dstAddress);
         // Total length: 6-byte header + cEMI + 4-byte connect header + 2 trailing bytes.
         header = new NetipHeader(TUNNLING_REQUEST, 0x06 + cEMI.Length + 2 + 4);
-        int chanID = Convert.ToInt32(ChannelID);
-        connHeader = new ConnectHeader(chanID, seqnum);
+        connHeader = new ConnectHeader(ChannelID, seqnum);
         if (isConn)
         {
             return GlobalClass.HexToByte(header.SetHeader() + connHeader.SetConnectHeader() + cEMI.SetCEMI() + "0080");
@@ -120,12 +119,11 @@ sealed class Send
 
     public byte[] SendResetWithTUNNLING(int srcAddress, int dstAddress, int seqnum)
     {
-        cEMI = new CEMI(MC, 0x80, 0x60, srcAddress, dstAddress);
+        cEMI = new CEMI(tunnellingMC, 0x80, 0x60, srcAddress, dstAddress);
         // 2 + 5 covers the 4-byte connect header plus the 3 trailing bytes 01 43 80. The total is
         // cEMI length + 13.
         header = new NetipHeader(TUNNLING_REQUEST, 0x06 + cEMI.Length + 2 + 5);
-        int chanID = Convert.ToInt32(ChannelID);
-        connHeader = new ConnectHeader(chanID, seqnum);
+        connHeader = new ConnectHeader(ChannelID, seqnum);
 
         return GlobalClass.HexToByte(header.SetHeader() + connHeader.SetConnectHeader() + cEMI.SetCEMI() + "014380");
     }
@@ -142,15 +140,14 @@ sealed class Send
     /// <returns></returns>
     public string SendWriteMemoryWithTunnling(int srcAddress, int dstAddress, int writeTime, int startAddress, int writeLength, string writeData, int seqnum)
     {
-        cEMI = new CEMI(MC, 0x80, 0x60, srcAddress, dstAddress);
+        cEMI = new CEMI(tunnellingMC, 0x80, 0x60, srcAddress, dstAddress);
         // Pads the data on the right to writeLength*2 hex digits, so short data is filled out to
         // writeLength bytes.
-        string str2 = GlobalClass.AddRightZero(writeData, writeLength * 2);
+        string paddedData = GlobalClass.AddRightZero(writeData, writeLength * 2);
         // The start address is prefixed as four lowercase hex digits. Example: 0x1A0 gives "01a0".
-        nPDU = new NPDU(writeLength + 3, 10, writeLength, GlobalClass.AddLeftZero(startAddress.ToString("x"), 4) + str2, true, writeTime);
+        nPDU = new NPDU(writeLength + 3, 10, writeLength, GlobalClass.AddLeftZero(startAddress.ToString("x"), 4) + paddedData, true, writeTime);
         header = new NetipHeader(TUNNLING_REQUEST, 6 + cEMI.Length + (nPDU.Length + 2) + 4);
-        int chanID = Convert.ToInt32(ChannelID);
-        connHeader = new ConnectHeader(chanID, seqnum);
+        connHeader = new ConnectHeader(ChannelID, seqnum);
 
         // Returns a hex string, not bytes, so the caller must convert it before sending.
         return (header.SetHeader() + connHeader.SetConnectHeader() + cEMI.SetCEMI() + nPDU.SetNPDU());
@@ -165,7 +162,7 @@ sealed class Send
     /// <returns></returns>
     public byte[] SendReset(int srcAddress, int dstAddress)
     {
-        cEMI = new CEMI(mc, 0x80, 0x60, srcAddress, dstAddress);
+        cEMI = new CEMI(routingMC, 0x80, 0x60, srcAddress, dstAddress);
         // The extra 3 counts the trailing bytes 01 43 80.
         header = new NetipHeader(routing, 6 + cEMI.Length + 3);
         return GlobalClass.HexToByte(header.SetHeader() + cEMI.SetCEMI() + "014380");
@@ -181,7 +178,7 @@ sealed class Send
     public byte[] SendBackACK(int srcAddress, int dstAddress, int value)
     {
 
-        cEMI = new CEMI(mc, 0x80, 0x60, srcAddress, dstAddress);
+        cEMI = new CEMI(routingMC, 0x80, 0x60, srcAddress, dstAddress);
         header = new NetipHeader(routing, 6 + cEMI.Length + 2);
         // The value becomes the last byte after "00". Example: 0xC2 gives "00C2".
         string str = GlobalClass.AddLeftZero(value.ToString("X"), 2);
@@ -199,9 +196,9 @@ sealed class Send
     /// <returns></returns>
     public string SendWriteMemory(int srcAddress, int dstAddress, int writeTime, int startAddress, int writeLength, string writeData)
     {
-        cEMI = new CEMI(mc, 0x80, 0x60, srcAddress, dstAddress);
-        string str2 = GlobalClass.AddRightZero(writeData, writeLength * 2);
-        nPDU = new NPDU(writeLength + 3, 10, writeLength, GlobalClass.AddLeftZero(startAddress.ToString("x"), 4) + str2, true, writeTime);
+        cEMI = new CEMI(routingMC, 0x80, 0x60, srcAddress, dstAddress);
+        string paddedData = GlobalClass.AddRightZero(writeData, writeLength * 2);
+        nPDU = new NPDU(writeLength + 3, 10, writeLength, GlobalClass.AddLeftZero(startAddress.ToString("x"), 4) + paddedData, true, writeTime);
         header = new NetipHeader(routing, 6 + cEMI.Length + (nPDU.Length + 2));
         return (header.SetHeader() + cEMI.SetCEMI() + nPDU.SetNPDU());
     }
@@ -219,7 +216,7 @@ sealed class Send
     public string SendReadMemory(int srcAddress, int dstAddress, int readTime, int startAddress, int readLength)
     {
 
-        cEMI = new CEMI(mc, 0x80, 0x60, srcAddress, dstAddress);
+        cEMI = new CEMI(routingMC, 0x80, 0x60, srcAddress, dstAddress);
         nPDU = new NPDU(3, 8, readLength, GlobalClass.AddLeftZero(startAddress.ToString("x"), 4), true, readTime);
         header = new NetipHeader(routing, 6 + cEMI.Length + (nPDU.Length + 2));
         return (header.SetHeader() + cEMI.SetCEMI() + nPDU.SetNPDU());
