@@ -67,11 +67,11 @@ class UDPReceive : IDisposable
     public static bool Receive(ref byte[] data,int timeOut, int receiveAddress, int sendAddress)
     {
         int step = 30;
-        byte[] bb = null;
+        byte[] frame = null;
         int receivedCount = 0;
         while (true)
         {
-            bb = null;
+            frame = null;
             // The loop keeps polling while elapsed steps times 30 ms stays within timeOut. With
             // 2000 that is 67 passes (0 to 66, and 66 × 30 = 1980), about 2 s. At most one frame
             // is taken per pass.
@@ -83,21 +83,21 @@ class UDPReceive : IDisposable
                     {
                         if (receiveQueue.Count > 0)
                         {
-                            bb = receiveQueue.Dequeue();
+                            frame = receiveQueue.Dequeue();
                         }
                         else
                         {
-                            bb = null;
+                            frame = null;
                         }
                     }
-                    if (bb != null)
+                    if (frame != null)
                     {
                          // Bytes 12–13 must equal receiveAddress and bytes 10–11 must equal
                          // sendAddress. A frame that fails this check has already been dequeued
                          // and is dropped.
-                         if ((GlobalClass.ByteToInt32(bb, 12, 2) == receiveAddress) && (GlobalClass.ByteToInt32(bb, 10, 2) == sendAddress))
+                         if ((GlobalClass.ByteToInt32(frame, 12, 2) == receiveAddress) && (GlobalClass.ByteToInt32(frame, 10, 2) == sendAddress))
                         {
-                                data = bb;
+                                data = frame;
                                 return true;
                         }
                     }
@@ -105,7 +105,7 @@ class UDPReceive : IDisposable
                 catch
                 {
                     // Here an exception does not end the wait. Polling goes on until the timeout.
-                    bb = null;
+                    frame = null;
                 }
                 Thread.Sleep(step);
                 receivedCount++;
@@ -125,11 +125,11 @@ class UDPReceive : IDisposable
     public static bool Receive(ref byte[] data,int timeOut)
     {
         int step = 30;
-        byte[] bb = null;
+        byte[] frame = null;
         int receivedCount = 0;
         while (true)
         {
-            bb = null;
+            frame = null;
             if (receivedCount * step <= timeOut)
             {
                 try
@@ -138,18 +138,18 @@ class UDPReceive : IDisposable
                     {
                         if (receiveQueue.Count > 0)
                         {
-                            bb = receiveQueue.Dequeue();
+                            frame = receiveQueue.Dequeue();
                         }
                         else
                         {
-                            bb = null;
+                            frame = null;
                         }
                     }
-                    if (bb != null)
+                    if (frame != null)
                     {
-                        if (GlobalClass.ByteToHex(bb, 2, 2) == "0202")
+                        if (GlobalClass.ByteToHex(frame, 2, 2) == "0202")
                         {
-                            string strIP = GlobalClass.ByteToHex(bb, 8, 4);
+                            string strIP = GlobalClass.ByteToHex(frame, 8, 4);
                             strIP = Convert.ToInt32(strIP.Substring(0, 2), 16) + "." + Convert.ToInt32(strIP.Substring(2, 2), 16) + "." + Convert.ToInt32(strIP.Substring(4, 2), 16) + "." + Convert.ToInt32(strIP.Substring(6, 2), 16);
                             KnxCommunication.KnxNetIPAnotherCommunicate.RouterIP = strIP;
                         }
@@ -158,7 +158,7 @@ class UDPReceive : IDisposable
                 catch
                 {
                     // As in the address overload, a frame too short to read does not end the wait.
-                    bb = null;
+                    frame = null;
                 }
                 Thread.Sleep(step);
                 receivedCount++;
@@ -175,11 +175,11 @@ class UDPReceive : IDisposable
     public static bool Receive(ref byte[] data, int timeOut, bool bl)
     {
         int step = 30;
-        byte[] bb = null;
+        byte[] frame = null;
         int receivedCount = 0;
         while (true)
         {
-            bb = null;
+            frame = null;
             if (receivedCount * step <= timeOut)
             {
                 try
@@ -188,22 +188,22 @@ class UDPReceive : IDisposable
                     {
                         if (receiveQueue.Count > 0)
                         {
-                            bb = receiveQueue.Dequeue();
+                            frame = receiveQueue.Dequeue();
                         }
                         else
                         {
-                            bb = null;
+                            frame = null;
                         }
                     }
-                    if (bb != null)
+                    if (frame != null)
                     {
-                        Debug.WriteLine("--------" + bb.Length);
+                        Debug.WriteLine("--------" + frame.Length);
                         // A frame matches only if bytes 2–3 read 0421 and byte 9 is 00.
                         // Non-matching frames are dropped.
-                        if ((GlobalClass.ByteToHex(bb, 2, 2) == "0421") && (GlobalClass.ByteToHex(bb, 9, 1) == "00"))
+                        if ((GlobalClass.ByteToHex(frame, 2, 2) == "0421") && (GlobalClass.ByteToHex(frame, 9, 1) == "00"))
                         {
                             
-                            data = bb;
+                            data = frame;
                             return true;
                                 
                         }
@@ -211,7 +211,7 @@ class UDPReceive : IDisposable
                 }
                 catch
                 {
-                    bb = null;
+                    frame = null;
                 }
                 Thread.Sleep(step);
                 receivedCount++;

@@ -485,12 +485,12 @@ namespace KnxCommunication
                     Debug.WriteLine(srcip+" " + sourceAddress + " "+ sourcePort);
                     if (sourceAddress == srcip && sourcePort == 3671)
                     {
-                        byte[] srcip_byet = GlobalClass.HexToByte(receiveStr);
+                        byte[] receiveBy = GlobalClass.HexToByte(receiveStr);
                         // Bytes 2 and 3 select the reply type and byte 7 holds the status, where 0
                         // means the connection was accepted.
-                        if (srcip_byet[2] == 02 && srcip_byet[3] == 06)
+                        if (receiveBy[2] == 02 && receiveBy[3] == 06)
                         {
-                            if (srcip_byet[7] == 0)
+                            if (receiveBy[7] == 0)
                             {
                                 isconnect = true;
                             }
