@@ -22,7 +22,7 @@ class UsbSendReceive
     public static void StartReceive(int vid, int pid, int desAddress)
     {
         UsbSendReceive.desAddress = desAddress;
-        // Both handlers release resetEmiType after setting their own value, so only this job's
+        // Both handlers release resetEmiType after setting their own value, so only this call's
         // handler stays, attached once.
         hid.DataReceived -= new EventHandler<Report>(emi_datareceived);
         hid.DataReceived -= new EventHandler<Report>(hid_DataReceived);

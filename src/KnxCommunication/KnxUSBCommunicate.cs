@@ -158,8 +158,7 @@ namespace KnxCommunication
                     if (SendRecive.EmiID == 1 || SendRecive.EmiID == 2)
                     {
                         // The EMI id fills one hex digit, so 2 gives "02".
-                        string sss2 = string.Format("01 13 0d 00  08 00 05 01  0{0} 00 00 46  01 00 60 12", SendRecive.EmiID);
-                        UsbSendReceive.WriteInfo(sss2);
+                        UsbSendReceive.WriteInfo(string.Format("01 13 0d 00  08 00 05 01  0{0} 00 00 46  01 00 60 12", SendRecive.EmiID));
                     }
                     SendRecive send = new SendRecive();
                     // The hex string has two characters per byte. Packets are 24 characters, which
@@ -275,7 +274,7 @@ namespace KnxCommunication
                 }
                 if (!UsbSendReceive.WriteInfo(writeInfo))
                     return false;
-                for (int acktimecont = 0; acktimecont < 40; acktimecont++)
+                for (int ackWaitCount = 0; ackWaitCount < 40; ackWaitCount++)
                 {
                     byte[] receiveData = UsbSendReceive.ReceiveData;
                     if (receiveData != null)
@@ -315,8 +314,7 @@ namespace KnxCommunication
                     Thread.Sleep(50);
                     if (SendRecive.EmiID == 1 || SendRecive.EmiID == 2)
                     {
-                        string sss2 = string.Format("01 13 0d 00  08 00 05 01  0{0} 00 00 46  01 00 60 12",SendRecive.EmiID);
-                        UsbSendReceive.WriteInfo(sss2);
+                        UsbSendReceive.WriteInfo(string.Format("01 13 0d 00  08 00 05 01  0{0} 00 00 46  01 00 60 12", SendRecive.EmiID));
                         Thread.Sleep(50);
                     }
                     UsbSendReceive.WriteInfo(send.SendConn(srcAddress, dstAddress, true));
@@ -397,8 +395,8 @@ namespace KnxCommunication
 
                 UsbHidDevice usbDevice = new UsbHidDevice();
                 // The decimal ID is shown as four upper-case hex digits, so "1234" becomes "04D2".
-                usbDevice.VendorID = GlobalClass.AddLeftZero(Convert.ToInt32(strVID).ToString("X").ToUpper(), 4);
-                usbDevice.ProductID = GlobalClass.AddLeftZero(Convert.ToInt32(strPID).ToString("X").ToUpper(), 4);
+                usbDevice.VendorID = GlobalClass.AddLeftZero(Convert.ToInt32(strVID).ToString("X"), 4);
+                usbDevice.ProductID = GlobalClass.AddLeftZero(Convert.ToInt32(strPID).ToString("X"), 4);
                 // Type 0 returns every device except 1FC9/0003. Type 1 returns only 1FC9/0003 and
                 // 0471/0666. Any other type returns an empty list.
                 switch (type)
