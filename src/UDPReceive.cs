@@ -79,17 +79,7 @@ class UDPReceive : IDisposable
             {
                 try
                 {
-                    lock (receiveQueue)
-                    {
-                        if (receiveQueue.Count > 0)
-                        {
-                            frame = receiveQueue.Dequeue();
-                        }
-                        else
-                        {
-                            frame = null;
-                        }
-                    }
+                    frame = TakeFrame();
                     if (frame != null)
                     {
                          // Bytes 12–13 must equal receiveAddress and bytes 10–11 must equal
@@ -134,17 +124,7 @@ class UDPReceive : IDisposable
             {
                 try
                 {
-                    lock (receiveQueue)
-                    {
-                        if (receiveQueue.Count > 0)
-                        {
-                            frame = receiveQueue.Dequeue();
-                        }
-                        else
-                        {
-                            frame = null;
-                        }
-                    }
+                    frame = TakeFrame();
                     if (frame != null)
                     {
                         if (GlobalClass.ByteToHex(frame, 2, 2) == "0202")
@@ -184,17 +164,7 @@ class UDPReceive : IDisposable
             {
                 try
                 {
-                    lock (receiveQueue)
-                    {
-                        if (receiveQueue.Count > 0)
-                        {
-                            frame = receiveQueue.Dequeue();
-                        }
-                        else
-                        {
-                            frame = null;
-                        }
-                    }
+                    frame = TakeFrame();
                     if (frame != null)
                     {
                         Debug.WriteLine("--------" + frame.Length);
@@ -222,6 +192,15 @@ class UDPReceive : IDisposable
             }
         }
         return false;
+    }
+
+    /// <summary>
+    /// The oldest frame, taken out of the queue, or null when it is empty.
+    /// </summary>
+    private static byte[] TakeFrame()
+    {
+        lock (receiveQueue)
+            return receiveQueue.Count > 0 ? receiveQueue.Dequeue() : null;
     }
 
     /// <summary>
